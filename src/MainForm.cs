@@ -38,11 +38,12 @@ namespace ElreVo
         private bool allowExit = false;
 
         // --- МАГИЯ NXP ПРОТОКОЛА ---
-        private const string NxpHost = "203.0.113.20";
+        private static readonly string NxpHost = System.Configuration.ConfigurationManager.AppSettings["NxpHost"];
         private const int NxpPort = 9050;
         private const string RegPath = @"SOFTWARE\ElreVo";
         
-        private const string ApiUrl = "https://app.lanvonix.example/agent_api.php";
+        private static readonly string ServerUrl = System.Configuration.ConfigurationManager.AppSettings["ServerUrl"];
+        private static readonly string ApiUrl = ServerUrl + "/agent_api.php";
         // ---------------------------
 
         // --- ВКЛАДКА ОТЧЕТОВ ---
@@ -74,7 +75,7 @@ namespace ElreVo
         // --- ВКЛАДКА СЛОВАРЕЙ ---
         private Dictionary<string, string> currentDictionary = new Dictionary<string, string>();
         private string dictionariesFolder = Path.Combine(Application.StartupPath, "dictionaries");
-        private const string DictRegisterUrl = "https://app.lanvonix.example/agent_register_code.php";
+        private static readonly string DictRegisterUrl = ServerUrl + "/agent_register_code.php";
 
         // --- ПЕРЕМЕННЫЕ WINCONTROL ---
         private DataGridView gridWC;
@@ -95,13 +96,12 @@ namespace ElreVo
 
         public MainForm(bool isAutorun)
         {
-            EnsureDictionariesExist();
-
             SetupMainUI();
             SetupAgentUI();
             SetupWinControlUI();
             SetupAutoStartUI();
             SetupReportsUI(); 
+            EnsureDictionariesExist();
             SetupTray();
             LoadSettings();
             SetAutoRun();
@@ -153,13 +153,13 @@ namespace ElreVo
             try
             {
                 string fileName = systemName == "rubezh" ? "rubezh_map.txt" : systemName == "strelets" ? "strelets_map.txt" : "orion_map.txt";
-                string url = string.Format("https://app.lanvonix.example/dictionaries/{0}", fileName);
+                string url = string.Format("{0}/dictionaries/{1}", ServerUrl, fileName);
                 string path = Path.Combine(dictionariesFolder, fileName);
 
                 using (WebClient wc = new WebClient())
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    wc.DownloadFile(url, path);
+                    File.WriteAllBytes(path, wc.DownloadData(url));
                 }
             }
             catch { }
@@ -875,7 +875,7 @@ namespace ElreVo
                     string tok = row.Cells[1].Value != null ? row.Cells[1].Value.ToString() : "";
                     if (string.IsNullOrEmpty(tok) || string.IsNullOrEmpty(cid)) continue;
 
-                    string payload = "{\"hdd_free_gb\": 10, \"ram_free_mb\": 1024, \"software_running\": true}";
+                    string payload = string.Format("{{\"hdd_free_gb\": {0}, \"ram_free_mb\": {1}, \"software_running\": true}}", new DriveInfo(Path.GetPathRoot(Application.StartupPath)).AvailableFreeSpace / 1073741824, new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory / 1048576);
                     SendNxpPacket(cid, tok, "SYS", "HEALTH", payload);
                 }
                 catch { }
