@@ -29,6 +29,8 @@ public abstract class Harness : IDisposable
     {
         if (station == null)
         {
+            // The form takes the station's addresses from the config before a database client is loaded, as in the program.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(MainForm).TypeHandle);
             station = new Station(18081, MainForm.CurrentVersion, Served, new Dictionary<string, string> { { "1001", "tok-1001" }, { "1002", "tok-1002" } });
             station.Start();
         }
@@ -95,7 +97,8 @@ public abstract class Harness : IDisposable
         foreach (var r in rows) Get<DataGridView>(f, "gridAgentObjects").Rows.Add(r);
     }
 
-    // A program named name that runs for a minute: a script that becomes a copy of sleep of that name.
+    // A program named name that runs for a minute: a script that leaves a copy of sleep of that name running
+    // (Mono names a process that it started itself by its full path, so the copy must not be its child).
     protected string Program(string name)
     {
         programs.Add(name);
@@ -103,7 +106,7 @@ public abstract class Harness : IDisposable
         Directory.CreateDirectory(dir);
         File.Copy("/bin/sleep", Path.Combine(dir, name), true);
         string script = Path.Combine(dir, name + ".sh");
-        File.WriteAllText(script, "#!/bin/sh\nexec \"$(dirname \"$0\")/" + name + "\" 60\n");
+        File.WriteAllText(script, "#!/bin/sh\n\"$(dirname \"$0\")/" + name + "\" 60 &\n");
         Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
         return script;
     }
