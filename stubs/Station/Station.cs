@@ -45,8 +45,8 @@ namespace Stubs
         {
             tcp.Start();
             http.Start();
-            new Thread(() => { while (true) { var c = tcp.AcceptTcpClient(); ThreadPool.QueueUserWorkItem(s => ServeNxp(c)); } }) { IsBackground = true }.Start();
-            new Thread(() => { while (true) { var c = http.GetContext(); ThreadPool.QueueUserWorkItem(s => ServeHttp(c)); } }) { IsBackground = true }.Start();
+            new Thread(() => { while (true) { var c = tcp.AcceptTcpClient(); ThreadPool.QueueUserWorkItem(s => { try { ServeNxp(c); } catch (IOException) { } }); } }) { IsBackground = true }.Start();
+            new Thread(() => { while (true) { var c = http.GetContext(); ThreadPool.QueueUserWorkItem(s => { try { ServeHttp(c); } catch (Exception) { c.Response.Abort(); } }); } }) { IsBackground = true }.Start();
         }
 
         void Record(string line)
