@@ -13,6 +13,8 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/9050) 2>/dev/null; then
 fi
 export PATH="$PWD/stubs/Notepad:$PATH" MONO_IOMAP=all
 if [ -z "$DISPLAY" ]; then
+  # The lock of an Xvfb that ended with the machine stops a new one once its process number is in use.
+  [ "$(cat /proc/$(tr -d ' ' 2>/dev/null </tmp/.X99-lock)/comm 2>/dev/null)" = Xvfb ] || rm -f /tmp/.X99-lock
   Xvfb :99 -nolisten tcp >/dev/null 2>&1 &
   export DISPLAY=:99
 fi
