@@ -368,7 +368,7 @@ namespace ElreVo
                 try
                 {
                     var accounts = GetAllAccounts();
-                    if (accounts.Count == 0) return;
+                    if (accounts.Count == 0) { lock (logLock) { logQueue.Clear(); } return; }
 
                     List<string> currentLogs = new List<string>();
                     lock (logLock) 
@@ -457,6 +457,7 @@ namespace ElreVo
                 ProcessStartInfo psi = new ProcessStartInfo(updaterBat);
                 psi.CreateNoWindow = true;
                 psi.UseShellExecute = false;
+                psi.WorkingDirectory = Application.StartupPath;
                 Process.Start(psi);
 
                 this.Invoke(new Action(() => { allowExit = true; Application.Exit(); }));
@@ -497,6 +498,7 @@ namespace ElreVo
                 {
                     string sys = comboSystem.SelectedIndex == 1 ? "rubezh" : comboSystem.SelectedIndex == 2 ? "strelets" : "orion";
                     LoadDictionary(sys);
+                    lastRecordId = 0;
                 }
             };
 
@@ -876,7 +878,7 @@ namespace ElreVo
                     if (string.IsNullOrEmpty(tok) || string.IsNullOrEmpty(cid)) continue;
 
                     string payload = string.Format("{{\"hdd_free_gb\": {0}, \"ram_free_mb\": {1}, \"software_running\": true}}", new DriveInfo(Path.GetPathRoot(Application.StartupPath)).AvailableFreeSpace / 1073741824, new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory / 1048576);
-                    SendNxpPacket(cid, tok, "SYS", "HEALTH", payload);
+                    ThreadPool.QueueUserWorkItem(state => SendNxpPacket(cid, tok, "SYS", "HEALTH", payload));
                 }
                 catch { }
             }
@@ -895,24 +897,31 @@ namespace ElreVo
                     if (string.IsNullOrEmpty(tok) || string.IsNullOrEmpty(cid)) continue;
 
                     string payload = string.Format("{{\"db_ok\": {0}, \"db_error\": \"{1}\"}}", isDbOk.ToString().ToLower(), EscapeJson(dbErrorMsg));
-                    string resp = SendNxpPacket(cid, tok, "SYS", "PING", payload);
+                    ThreadPool.QueueUserWorkItem(state =>
+                    {
+                        try
+                        {
+                            string resp = SendNxpPacket(cid, tok, "SYS", "PING", payload);
 
-                    if (resp == "SUCCESS")
-                    {
-                        Action actOk = () => {
-                            lblAgentApiStatus.Text = string.Format("ПЦН: НОРМА (NXP Socket, ID: {0})", cid);
-                            lblAgentApiStatus.ForeColor = Color.Green;
-                        };
-                        this.Invoke(actOk);
-                    }
-                    else
-                    {
-                        Action actErr = () => {
-                            lblAgentApiStatus.Text = string.Format("ПЦН: ОШИБКА NXP (ID: {0})", cid);
-                            lblAgentApiStatus.ForeColor = Color.Red;
-                        };
-                        this.Invoke(actErr);
-                    }
+                            if (resp == "SUCCESS")
+                            {
+                                Action actOk = () => {
+                                    lblAgentApiStatus.Text = string.Format("ПЦН: НОРМА (NXP Socket, ID: {0})", cid);
+                                    lblAgentApiStatus.ForeColor = Color.Green;
+                                };
+                                this.Invoke(actOk);
+                            }
+                            else
+                            {
+                                Action actErr = () => {
+                                    lblAgentApiStatus.Text = string.Format("ПЦН: ОШИБКА NXP (ID: {0})", cid);
+                                    lblAgentApiStatus.ForeColor = Color.Red;
+                                };
+                                this.Invoke(actErr);
+                            }
+                        }
+                        catch { }
+                    });
                 }
                 catch { }
             }
@@ -923,21 +932,30 @@ namespace ElreVo
             if (!isAgentRunning) return;
             pollTimer.Stop();
 
-            try
+            ThreadPool.QueueUserWorkItem(state =>
             {
-                if (comboSystem.SelectedIndex == 0) ReadOrionDatabase();
-                else if (comboSystem.SelectedIndex == 1) ReadRubezhDatabase();
-                else if (comboSystem.SelectedIndex == 2) ReadStreletsDatabase();
-            }
-            catch (Exception ex)
-            {
-                isDbOk = false;
-                dbErrorMsg = ex.Message;
-                lblAgentDbStatus.Text = "БД ОШИБКА: " + ex.Message;
-                lblAgentDbStatus.ForeColor = Color.Red;
-            }
+                try
+                {
+                    try
+                    {
+                        if (comboSystem.SelectedIndex == 0) ReadOrionDatabase();
+                        else if (comboSystem.SelectedIndex == 1) ReadRubezhDatabase();
+                        else if (comboSystem.SelectedIndex == 2) ReadStreletsDatabase();
+                    }
+                    catch (Exception ex)
+                    {
+                        isDbOk = false;
+                        dbErrorMsg = ex.Message;
+                        this.Invoke(new Action(() => {
+                            lblAgentDbStatus.Text = "БД ОШИБКА: " + ex.Message;
+                            lblAgentDbStatus.ForeColor = Color.Red;
+                        }));
+                    }
 
-            if (isAgentRunning) pollTimer.Start();
+                    this.Invoke(new Action(() => { if (isAgentRunning) pollTimer.Start(); }));
+                }
+                catch { }
+            });
         }
 
         string GetDbString(IDataRecord reader, params string[] columnNames)
@@ -962,8 +980,10 @@ namespace ElreVo
                 conn.Open();
                 isDbOk = true;
                 dbErrorMsg = "";
-                lblAgentDbStatus.Text = "ПОДКЛЮЧЕНО К ОРИОНУ"; 
-                lblAgentDbStatus.ForeColor = Color.Green;
+                this.Invoke(new Action(() => {
+                    lblAgentDbStatus.Text = "ПОДКЛЮЧЕНО К ОРИОНУ"; 
+                    lblAgentDbStatus.ForeColor = Color.Green;
+                }));
 
                 if (string.IsNullOrEmpty(orionPrimaryKey))
                 {
@@ -1016,7 +1036,7 @@ namespace ElreVo
                         while (reader.Read())
                         {
                             object pkVal = reader[orionPrimaryKey];
-                            lastOrionId = pkVal is DateTime ? ((DateTime)pkVal).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) : pkVal.ToString();
+                            string rowId = pkVal is DateTime ? ((DateTime)pkVal).ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) : pkVal.ToString();
 
                             string codeStr = GetDbString(reader, orionEventCol, "Event", "EventCode");
                             string desc = GetDbString(reader, "EventDesc", "EventName", "Message");
@@ -1030,7 +1050,8 @@ namespace ElreVo
                             try { t = Convert.ToDateTime(reader["TimeVal"]); } catch { }
 
                             string transCode = TranslateToLanvonixCode(codeStr, "orion", desc);
-                            ProcessEventAgent(0, t.ToString("yyyy-MM-dd HH:mm:ss"), transCode, desc, dev, zoneStr, "", sec, "orion");
+                            if (!ProcessEventAgent(0, t.ToString("yyyy-MM-dd HH:mm:ss"), transCode, desc, dev, zoneStr, "", sec, "orion")) break;
+                            lastOrionId = rowId;
                         }
                     }
                 }
@@ -1046,8 +1067,10 @@ namespace ElreVo
                 conn.Open();
                 isDbOk = true;
                 dbErrorMsg = "";
-                lblAgentDbStatus.Text = "БД: Рубеж ОК"; 
-                lblAgentDbStatus.ForeColor = Color.Green;
+                this.Invoke(new Action(() => {
+                    lblAgentDbStatus.Text = "БД: Рубеж ОК"; 
+                    lblAgentDbStatus.ForeColor = Color.Green;
+                }));
 
                 if (!rubezhInitDone && lastRecordId == 0)
                 {
@@ -1076,7 +1099,7 @@ namespace ElreVo
                             int sec = reader["zone_id"] != DBNull.Value ? Convert.ToInt32(reader["zone_id"]) : 0;
 
                             string transCode = TranslateToLanvonixCode(codeStr, "rubezh", desc);
-                            ProcessEventAgent(id, Convert.ToDateTime(reader["event_time"]).ToString("yyyy-MM-dd HH:mm:ss"), transCode, desc, dev, sec.ToString(), "", sec, "rubezh");
+                            if (!ProcessEventAgent(id, Convert.ToDateTime(reader["event_time"]).ToString("yyyy-MM-dd HH:mm:ss"), transCode, desc, dev, sec.ToString(), "", sec, "rubezh")) break;
                             lastRecordId = id;
                         }
                     }
@@ -1093,8 +1116,10 @@ namespace ElreVo
                 conn.Open();
                 isDbOk = true;
                 dbErrorMsg = "";
-                lblAgentDbStatus.Text = "БД: Стрелец ОК"; 
-                lblAgentDbStatus.ForeColor = Color.Green;
+                this.Invoke(new Action(() => {
+                    lblAgentDbStatus.Text = "БД: Стрелец ОК"; 
+                    lblAgentDbStatus.ForeColor = Color.Green;
+                }));
 
                 if (!streletsInitDone && lastRecordId == 0)
                 {
@@ -1122,7 +1147,7 @@ namespace ElreVo
                             int sec = reader["OBJECT_ID"] != DBNull.Value ? Convert.ToInt32(reader["OBJECT_ID"]) : 0;
 
                             string transCode = TranslateToLanvonixCode(codeStr, "strelets", msg);
-                            ProcessEventAgent(id, Convert.ToDateTime(reader["EVENT_TIME"]).ToString("yyyy-MM-dd HH:mm:ss"), transCode, msg, "", "", "", sec, "strelets");
+                            if (!ProcessEventAgent(id, Convert.ToDateTime(reader["EVENT_TIME"]).ToString("yyyy-MM-dd HH:mm:ss"), transCode, msg, "", "", "", sec, "strelets")) break;
                             lastRecordId = id;
                         }
                     }
@@ -1131,9 +1156,10 @@ namespace ElreVo
             }
         }
 
-        void ProcessEventAgent(int eventId, string timeStr, string lanvonixCode, string desc, string dev, string zone, string remark, int sectionId, string systemName)
+        bool ProcessEventAgent(int eventId, string timeStr, string lanvonixCode, string desc, string dev, string zone, string remark, int sectionId, string systemName)
         {
             string systemTag = systemName == "orion" ? "BLD" : systemName == "rubezh" ? "RBZ" : "STR";
+            bool delivered = true;
             foreach (DataGridViewRow row in gridAgentObjects.Rows)
             {
                 if (row.IsNewRow) continue;
@@ -1160,19 +1186,26 @@ namespace ElreVo
                     string pJson = "{" + string.Join(",", payloadParts.ToArray()) + "}";
 
                     string resp = SendNxpPacket(cid, tok, systemTag, lanvonixCode, pJson);
+                    // ПЦН не ответил (сеть): событие не передано, позиция не сдвигается, повтор на следующем опросе
+                    if (resp.StartsWith("ОШИБКА СЕТИ") || resp == "ОШИБКА: Нет ответа от TCP-сервера") delivered = false;
                     if (resp == "SUCCESS") 
                     {
-                        lblAgentApiStatus.Text = "ПЦН: Сигнал передан (Код Zalmezo: " + lanvonixCode + ")";
-                        lblAgentApiStatus.ForeColor = Color.Blue;
+                        this.Invoke(new Action(() => {
+                            lblAgentApiStatus.Text = "ПЦН: Сигнал передан (Код Zalmezo: " + lanvonixCode + ")";
+                            lblAgentApiStatus.ForeColor = Color.Blue;
+                        }));
                         LogToReports("AGENT", string.Format("Сигнал отправлен [Система: {0}] Код Zalmezo: {1} ({2})", systemTag, lanvonixCode, desc));
                     }
                     else 
                     {
-                        lblAgentApiStatus.Text = "ОШИБКА NXP: " + resp;
-                        lblAgentApiStatus.ForeColor = Color.Red;
+                        this.Invoke(new Action(() => {
+                            lblAgentApiStatus.Text = "ОШИБКА NXP: " + resp;
+                            lblAgentApiStatus.ForeColor = Color.Red;
+                        }));
                     }
                 }
             }
+            return delivered;
         }
 
         // --- ЛОГИКА WINCONTROL ---
@@ -1226,7 +1259,7 @@ namespace ElreVo
                     } else {
                         Process[] p = Process.GetProcessesByName(procName);
                         if (p.Length == 0 && File.Exists(path)) { Process.Start(path); row.Cells["Status"].Value = "Запущено"; }
-                        else row.Cells["Status"].Value = "Запущено"; // Уже запущено
+                        else if (p.Length > 0) row.Cells["Status"].Value = "Запущено"; // Уже запущено
                     }
                 } catch { row.Cells["Status"].Value = "Ошибка"; }
             }

@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ElreVo;
@@ -21,17 +24,17 @@ public class AgentTests : Harness
     public void StartPingsEveryObjectSigned_AndStatusIsNormal()
     {
         var f = Started(new[] { "1001", "tok-1001", "" }, new[] { "", "tok-x", "" }, new[] { "1002", "tok-1002", "" });
-        Assert.Equal(new[] { "00001001", "00001002" }, Seen("PACKET").Select(l => l.Split(' ')[1]));
+        Assert.True(WaitFor(() => Seen("PACKET").Count == 2 && Get<Label>(f, "lblAgentApiStatus").Text.StartsWith("ПЦН: НОРМА")));
+        Assert.Equal(new[] { "00001001", "00001002" }, Seen("PACKET").Select(l => l.Split(' ')[1]).OrderBy(c => c));
         Assert.All(Seen("PACKET"), l => Assert.Matches("^PACKET \\d+ SYS PING \\{\"db_ok\": (true|false), ", l));
-        Assert.StartsWith("ПЦН: НОРМА", Get<Label>(f, "lblAgentApiStatus").Text);
     }
 
     [Fact]
     public void ObjectUnknownToTheStationGetsTheErrorLabel()
     {
         var f = Started(new[] { "1003", "tok-1003", "" });
+        Assert.True(WaitFor(() => Get<Label>(f, "lblAgentApiStatus").Text.StartsWith("ПЦН: ОШИБКА NXP")));
         Assert.Empty(Seen("PACKET"));
-        Assert.StartsWith("ПЦН: ОШИБКА NXP", Get<Label>(f, "lblAgentApiStatus").Text);
     }
 
     [Fact]
@@ -39,11 +42,28 @@ public class AgentTests : Harness
     {
         var f = Started(new[] { "1001", "tok-1001", "" });
         Call(f, "AgentHealthCheck", null, null);
+        Assert.True(WaitFor(() => Seen("PACKET 00001001 SYS HEALTH").Count == 1));
         var m = Regex.Match(Seen("PACKET 00001001 SYS HEALTH").Single(), "\"hdd_free_gb\": (\\d+), \"ram_free_mb\": (\\d+), \"software_running\": true");
         long hdd = new DriveInfo(Path.GetPathRoot(Dir)).AvailableFreeSpace / 1073741824;
         long ram = (long)(new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory / 1048576);
         Assert.InRange(long.Parse(m.Groups[1].Value), hdd - 1, hdd + 1);
         Assert.InRange(long.Parse(m.Groups[2].Value), ram * 3 / 4, ram * 5 / 4);
+    }
+
+    [Fact]
+    public void ASilentStationDoesNotHoldTheWindow()
+    {
+        var silent = new TcpListener(IPAddress.Parse("127.0.0.3"), 9050);
+        silent.Start();
+        string station = SetStation("127.0.0.3");
+        try
+        {
+            var watch = Stopwatch.StartNew();
+            var f = Started(new[] { "1001", "tok-1001", "" });
+            Call(f, "AgentHealthCheck", null, null);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 3000);
+        }
+        finally { SetStation(station); silent.Stop(); }
     }
 
     [Fact]

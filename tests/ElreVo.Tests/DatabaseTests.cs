@@ -1,6 +1,9 @@
 using System;
 using System.Data.Common;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using ElreVo;
 using FirebirdSql.Data.FirebirdClient;
@@ -40,14 +43,16 @@ public class DatabaseTests : Harness
         Insert(system, "1", 1);
         var f = NewForm();
         SetAgent(f, system, "elrevo", new[] { "1001", "tok-1001", "" }, new[] { "1002", "tok-1002", "1, 3" });
-        Call(f, "ToggleAgent", true);
         Forget();
-        Call(f, "PollDatabase", null, null);
+        Call(f, "ToggleAgent", true);
+        Assert.True(WaitFor(() => Seen("PACKET").Count == 2));
+        Forget();
+        Poll(f);
         Assert.Empty(Seen("PACKET"));
 
         int a = Insert(system, "1", 1), b = Insert(system, "555", 2), c = Insert(system, "", 3);
-        Call(f, "PollDatabase", null, null);
-        Call(f, "PollDatabase", null, null);
+        Poll(f);
+        Poll(f);
         string tag = system == 1 ? "RBZ" : "STR";
         Assert.Equal(new[] { $"1001 1001 {a}", $"1002 1001 {a}", $"1001 555 {b}", $"1001 9999 {c}", $"1002 9999 {c}" }.Select(x => x.Split(' ')),
             Seen("PACKET").Select(l => l.Split(' ')).Select(p => new[] { p[1].TrimStart('0'), p[3], p[4].Split(',')[0].Split(':')[1] }));
@@ -59,12 +64,39 @@ public class DatabaseTests : Harness
     }
 
     [Theory, InlineData(1), InlineData(2)]
+    public void AnEventTheStationDidNotAnswerIsSentOnceItAnswers_AndThePollDoesNotHoldTheWindow(int system)
+    {
+        var f = NewForm();
+        SetAgent(f, system, "elrevo", new[] { "1001", "tok-1001", "" });
+        Call(f, "ToggleAgent", true);
+        Poll(f);
+        var silent = new TcpListener(IPAddress.Parse("127.0.0.3"), 9050);
+        silent.Start();
+        string station = SetStation("127.0.0.3");
+        int a = Insert(system, "1", 1);
+        try
+        {
+            var watch = Stopwatch.StartNew();
+            Call(f, "PollDatabase", null, null);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+            Assert.True(WaitFor(() => Get<System.Windows.Forms.Timer>(f, "pollTimer").Enabled, 15000));
+        }
+        finally { SetStation(station); silent.Stop(); }
+        Forget();
+        Poll(f);
+        string tag = system == 1 ? "RBZ" : "STR";
+        Assert.Equal("\"raw_id\":" + a, Seen("PACKET 00001001 " + tag).Single().Split(' ')[4].Split(',')[0].TrimStart('{'));
+    }
+
+    [Theory, InlineData(1), InlineData(2)]
     public void DatabaseDownShowsTheReason_AndThePingCarriesIt(int system)
     {
         var f = NewForm();
         SetAgent(f, system, "wrong", new[] { "1001", "tok-1001", "" });
+        Forget();
         Call(f, "ToggleAgent", true);
-        Call(f, "PollDatabase", null, null);
+        Assert.True(WaitFor(() => Seen("PACKET").Count == 1));
+        Poll(f);
         string status = Get<Label>(f, "lblAgentDbStatus").Text;
         Assert.StartsWith("БД ОШИБКА: ", status);
         string reason = status.Substring("БД ОШИБКА: ".Length);
@@ -72,6 +104,7 @@ public class DatabaseTests : Harness
 
         Forget();
         Call(f, "AgentSendPing", null, null);
+        Assert.True(WaitFor(() => Seen("PACKET").Count == 1));
         Assert.EndsWith("SYS PING {\"db_ok\": false, \"db_error\": \"" + Call(f, "EscapeJson", reason) + "\"}", Seen("PACKET").Single());
     }
 }

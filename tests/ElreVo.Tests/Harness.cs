@@ -85,6 +85,24 @@ public abstract class Harness : IDisposable
         return true;
     }
 
+    // One database poll, which runs off the window's thread: waits until none is running, starts it and waits until it has ended.
+    protected static void Poll(MainForm f)
+    {
+        var timer = Get<System.Windows.Forms.Timer>(f, "pollTimer");
+        Assert.True(WaitFor(() => timer.Enabled, 15000));
+        Call(f, "PollDatabase", null, null);
+        Assert.True(WaitFor(() => timer.Enabled, 15000));
+    }
+
+    // The monitoring station's address as the form sends to it; the old one is given back.
+    protected static string SetStation(string host)
+    {
+        var field = typeof(MainForm).GetField("NxpHost", BindingFlags.NonPublic | BindingFlags.Static);
+        string old = (string)field.GetValue(null);
+        field.SetValue(null, host);
+        return old;
+    }
+
     // Agent tab: the system (1 FireSec, 2 Strelets), its database and the object rows (contact id, token, sections).
     protected static void SetAgent(MainForm f, int system, string password, params string[][] rows)
     {
