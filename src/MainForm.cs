@@ -1345,7 +1345,7 @@ namespace ElreVo
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 using (WebClient wc = new WebClient()) {
                     wc.Headers[HttpRequestHeader.ContentType] = "application/json"; 
-                    wc.Headers.Add("User-Agent", "Lanvonix-Agent/4.4"); 
+                    wc.Headers.Add("User-Agent", "Lanvonix-Agent/" + CurrentVersion); 
                     wc.Encoding = Encoding.UTF8;
                     return wc.UploadString(ApiUrl, "POST", json);
                 }
