@@ -905,19 +905,17 @@ namespace ElreVo
 
                             if (resp == "SUCCESS")
                             {
-                                Action actOk = () => {
+                                this.Invoke(new Action(() => {
                                     lblAgentApiStatus.Text = string.Format("ПЦН: НОРМА (NXP Socket, ID: {0})", cid);
                                     lblAgentApiStatus.ForeColor = Color.Green;
-                                };
-                                this.Invoke(actOk);
+                                }));
                             }
                             else
                             {
-                                Action actErr = () => {
+                                this.Invoke(new Action(() => {
                                     lblAgentApiStatus.Text = string.Format("ПЦН: ОШИБКА NXP (ID: {0})", cid);
                                     lblAgentApiStatus.ForeColor = Color.Red;
-                                };
-                                this.Invoke(actErr);
+                                }));
                             }
                         }
                         catch { }
