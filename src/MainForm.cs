@@ -416,10 +416,10 @@ namespace ElreVo
                     string res = SendPostRequest(string.Format("{{\"action\": \"check_update\", \"token\": \"{0}\", \"version\": \"{1}\"}}", token, CurrentVersion));
                     if (res.Contains("\"update_available\":true"))
                     {
-                        string vTag = "\"download_url\":\"";
-                        int idx = res.IndexOf(vTag);
+                        string urlTag = "\"download_url\":\"";
+                        int idx = res.IndexOf(urlTag);
                         if (idx > -1) {
-                            int start = idx + vTag.Length;
+                            int start = idx + urlTag.Length;
                             int end = res.IndexOf("\"", start);
                             if (end > start) {
                                 string fileUrl = res.Substring(start, end - start);
@@ -1251,8 +1251,8 @@ namespace ElreVo
                 if (status == "Запущено") continue; // Не запускать дважды
                 
                 try {
-                    bool isDirectory = path.StartsWith("ms-") || Directory.Exists(path);
-                    if (isDirectory) {
+                    bool isFolderOrUri = path.StartsWith("ms-") || Directory.Exists(path);
+                    if (isFolderOrUri) {
                         Process.Start(path); row.Cells["Status"].Value = "Запущено";
                     } else {
                         Process[] p = Process.GetProcessesByName(procName);
@@ -1322,12 +1322,12 @@ namespace ElreVo
                     int r = 0;
                     for (int i = 0; i < gridAgentObjects.Rows.Count; i++) { 
                         if (gridAgentObjects.Rows[i].Cells[1].Value != null) { 
-                            object cc = gridAgentObjects.Rows[i].Cells[0].Value;
-                            object tt = gridAgentObjects.Rows[i].Cells[1].Value;
-                            object ss = gridAgentObjects.Rows[i].Cells[2].Value;
-                            rk.SetValue("Row_" + r + "_Cid", cc != null ? cc.ToString() : ""); 
-                            rk.SetValue("Row_" + r + "_Token", tt != null ? tt.ToString() : ""); 
-                            rk.SetValue("Row_" + r + "_Sec", ss != null ? ss.ToString() : ""); 
+                            object cid = gridAgentObjects.Rows[i].Cells[0].Value;
+                            object token = gridAgentObjects.Rows[i].Cells[1].Value;
+                            object sections = gridAgentObjects.Rows[i].Cells[2].Value;
+                            rk.SetValue("Row_" + r + "_Cid", cid != null ? cid.ToString() : ""); 
+                            rk.SetValue("Row_" + r + "_Token", token != null ? token.ToString() : ""); 
+                            rk.SetValue("Row_" + r + "_Sec", sections != null ? sections.ToString() : ""); 
                             r++; 
                         } 
                     }
